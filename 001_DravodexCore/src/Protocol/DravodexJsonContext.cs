@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Dravodex.Core.Protocol;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(AgentUpdate))]
+[JsonSerializable(typeof(HeartbeatResponse))]
+[JsonSerializable(typeof(EnrollmentRequest))]
+[JsonSerializable(typeof(EnrollmentResponse))]
+[JsonSerializable(typeof(ReverbSettings))]
+[JsonSerializable(typeof(Dravodex.Core.Agent.AgentSettings))]
+[JsonSerializable(typeof(ReportedPrinter))]
+[JsonSerializable(typeof(PrinterSyncRequest))]
+[JsonSerializable(typeof(PendingJob))]
+[JsonSerializable(typeof(PendingJobsResponse))]
+[JsonSerializable(typeof(JobPayload))]
+[JsonSerializable(typeof(JobResultRequest))]
+[JsonSerializable(typeof(JobErrorBody))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+[JsonSerializable(typeof(System.Text.Json.JsonElement))]
+public sealed partial class DravodexJsonContext : JsonSerializerContext;
