@@ -67,7 +67,7 @@ public sealed class DravodexAgent
                     await SafeDrainAsync(ct).ConfigureAwait(false);
                     break;
                 case ReverbEvent.Disconnected d:
-                    SetStatus(d.Attempt >= RealtimeGiveUpAfter ? AgentStatus.Disconnected : AgentStatus.Reconnecting);
+                    SetStatus(d.Attempt >= RealtimeGiveUpAfter ? AgentStatus.RealtimeUnavailable : AgentStatus.Degraded);
                     break;
                 case ReverbEvent.JobCreated created:
                     await jobs.RunAsync(created.JobId, ct).ConfigureAwait(false);

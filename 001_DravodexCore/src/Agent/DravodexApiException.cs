@@ -11,6 +11,12 @@ public abstract partial class DravodexApiException : Exception
         public int Status { get; }
         public string Body { get; }
 
+        public Http(int status, string body) : base($"Dravodex answered {status}: {Summarise(body)}")
+        {
+            Status = status;
+            Body = body;
+        }
+
         /// <summary>
         /// Caps the body at 200 characters and marks the cut with an ellipsis. A 500-character body
         /// becomes its first 200 characters plus "…", while one of exactly 200 is kept whole.
@@ -23,12 +29,22 @@ public abstract partial class DravodexApiException : Exception
     public sealed partial class UpgradeRequired : DravodexApiException
     {
         public string MinimumVersion { get; }
+
+        public UpgradeRequired(string minimumVersion) : base($"Dravodex requires agent version {minimumVersion} or later")
+        {
+            MinimumVersion = minimumVersion;
+        }
     }
 
     /// <summary>What was asked for is no longer available.</summary>
     public sealed partial class Gone : DravodexApiException
     {
         public string Code { get; }
+
+        public Gone(string? code) : base($"No longer available ({code ?? "gone"})")
+        {
+            Code = code ?? "gone";
+        }
     }
 
     public sealed class Decoding : DravodexApiException

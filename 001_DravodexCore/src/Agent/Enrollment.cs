@@ -84,8 +84,8 @@ public sealed class Enrollment
         // People retype these in all sorts of forms: lowercase, without the hyphens,
         // surrounded by spaces, with the "PRNT" prefix kept or dropped. All of them are fine.
         var core = input.Trim().ToUpperInvariant()
-            .Replace(" ", string.Empty, StringComparison.Ordinal)
-            .Replace("-", string.Empty, StringComparison.Ordinal);
+            .Replace(" ", string.Empty)
+            .Replace("-", string.Empty);
 
         if (core.Length == 0)
         {
@@ -119,7 +119,7 @@ public sealed class Enrollment
         var machineId = identity.StableId
             ?? throw new EnrollmentException(EnrollmentFailure.MachineIdentityUnavailable, "Could not read this computer's hardware identifier.");
 
-        var configuration = (this.configuration ?? new DravodexApiClient.Configuration()) with
+        var configuration = (this.configuration ?? new DravodexApiClient.Configuration { BaseUrl = serverUrl, AgentVersion = agentVersion }) with
         {
             BaseUrl = serverUrl,
             AgentVersion = agentVersion,

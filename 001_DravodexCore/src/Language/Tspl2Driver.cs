@@ -61,7 +61,7 @@ public sealed class Tspl2Driver : ILabelLanguageDriver
     /// </summary>
     internal static string NormaliseLineEndings(string text)
     {
-        var unified = text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
+        var unified = text.Replace("\r\n", "\n").Replace('\r', '\n');
         return string.Join("\r\n", unified.Split('\n')) + "\r\n";
     }
 

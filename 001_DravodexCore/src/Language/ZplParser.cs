@@ -83,7 +83,7 @@ public static class ZplParser
             letters[found++] = char.ToUpperInvariant(text[i]);
         }
 
-        return new string(letters[..found]);
+        return letters[..found].ToString();
     }
 
     /// <summary>The integer starting at the given position, if any.</summary>
@@ -97,7 +97,7 @@ public static class ZplParser
             end++;
         }
 
-        return end == start ? null : int.Parse(text.AsSpan(start, end - start));
+        return end == start ? null : int.Parse(text.Substring(start, end - start));
     }
 
     /// <summary>

@@ -39,7 +39,7 @@ public sealed record JobPayload
     /// The job prints one copy when the copies field is absent.
     /// </summary>
     [JsonPropertyName("copies")]
-    public int Copies { get; init; } = 1;
+    public int Copies { get; set; } = 1;
 
     [JsonPropertyName("encoding")]
     public string? Encoding { get; init; } = "utf8";
