@@ -298,16 +298,17 @@ internal sealed class ConfigurationWindow : Form
         }
         else
         {
-            layout.Controls.Add(new Label
+            var message = new Label
             {
                 Text = "This computer isn't connected to Dravodex yet.",
                 AutoSize = true,
                 ForeColor = Theme.Text,
                 Margin = new Padding(0, 0, 0, 16),
-            });
+            };
+            layout.Controls.Add(message);
             // The message label is the first control, at cell 0,0, and spans both columns so it is
             // not squeezed into the label column.
-            layout.SetColumnSpan(layout.GetControlFromPosition(0, 0)!, 2);
+            layout.SetColumnSpan(message, 2);
 
             var setup = Theme.PrimaryButton("Connect this computer…");
             setup.Click += (_, _) =>
@@ -330,9 +331,9 @@ internal sealed class ConfigurationWindow : Form
 
         _statusDot.BackColor = status switch
         {
-            AgentStatus.Running => Theme.Signal,
-            AgentStatus.BackingOff or AgentStatus.RetryingLater => Theme.Warn,
-            AgentStatus.SetupRequired => Theme.Alert,
+            AgentStatus.Connected => Theme.Signal,
+            AgentStatus.RealtimeUnavailable or AgentStatus.Degraded => Theme.Warn,
+            AgentStatus.CredentialRejected => Theme.Alert,
             _ => Theme.Faint,
         };
         _statusDot.Invalidate();
@@ -343,9 +344,9 @@ internal sealed class ConfigurationWindow : Form
         // header shows the count from the previous pass until the next tick.
         _statusDetail.Text = status switch
         {
-            AgentStatus.BackingOff =>
+            AgentStatus.RealtimeUnavailable =>
                 "Labels arrive up to 15 seconds later than usual. Nothing is wrong with this computer — ask whoever set up your Dravodex server to check it.",
-            AgentStatus.SetupRequired => "This computer's access was removed in the dashboard.",
+            AgentStatus.CredentialRejected => "This computer's access was removed in the dashboard.",
             _ => _host?.Settings is { } s ? $"{s.DeviceName} · {printerCount} {(printerCount == 1 ? "printer" : "printers")}" : "Not connected to Dravodex",
         };
 
@@ -425,9 +426,9 @@ internal sealed class ConfigurationWindow : Form
     private static string Describe(PrinterLanguage language) => language switch
     {
         PrinterLanguage.Zpl => "Zebra (ZPL)",
-        PrinterLanguage.Epl => "TSC / Xprinter",
-        PrinterLanguage.Dymo => "Dymo",
-        PrinterLanguage.Document => "Document",
+        PrinterLanguage.Tspl2 => "TSC / Xprinter",
+        PrinterLanguage.DymoRaster => "Dymo",
+        PrinterLanguage.Pdf => "Document",
         _ => "Not identified",
     };
 

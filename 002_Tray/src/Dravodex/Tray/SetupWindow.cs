@@ -25,7 +25,9 @@ internal sealed class SetupWindow : Form
     private readonly TextBox _code = new()
     {
         CharacterCasing = CharacterCasing.Upper,
+#if NET
         PlaceholderText = "PRNT-XXXX-XXXX",
+#endif
         Dock = DockStyle.Fill,
         Margin = new Padding(0, 2, 0, 10),
     };
@@ -106,7 +108,9 @@ internal sealed class SetupWindow : Form
             if (_useOtherServer.Checked)
                 _server.Focus();
         };
+#if NET
         _server.PlaceholderText = "manage.agentserver.example";
+#endif
 
         // Must follow the initialiser's AutoSize = false: with AutoSize on and only a maximum
         // width, the label grows downwards to fit the message and wraps.

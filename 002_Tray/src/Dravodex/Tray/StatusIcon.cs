@@ -35,9 +35,9 @@ internal static class StatusIcon
     // Ready / pending / blocked map to green / amber / red; everything else is slate.
     private static Color ColourFor(AgentStatus status) => status switch
     {
-        AgentStatus.Ready => Color.FromArgb(170, 216, 22),                                       // green — Ready
-        AgentStatus.Reconciling or AgentStatus.RefreshingQueue => Color.FromArgb(224, 160, 48), // amber — Pending
-        AgentStatus.Revoked or AgentStatus.UpdateRequired => Color.FromArgb(217, 64, 64),        // red — Blocked
+        AgentStatus.Connected => Color.FromArgb(170, 216, 22),                                       // green — Ready
+        AgentStatus.Degraded or AgentStatus.RealtimeUnavailable => Color.FromArgb(224, 160, 48), // amber — Pending
+        AgentStatus.CredentialRejected or AgentStatus.UpdateRequired => Color.FromArgb(217, 64, 64),        // red — Blocked
         _ => Color.FromArgb(154, 164, 174),                                                       // slate — idle or connecting
     };
 
@@ -65,11 +65,11 @@ internal static class StatusIcon
     /// </summary>
     public static string Describe(AgentStatus status) => status switch
     {
-        AgentStatus.Ready => "Ready to print",
+        AgentStatus.Connected => "Ready to print",
         AgentStatus.Connecting => "Connecting…",
-        AgentStatus.Reconciling => "Printing — reconnecting",
-        AgentStatus.RefreshingQueue => "Printing — checked every 15 seconds",
-        AgentStatus.Revoked => "Access removed — set this computer up again",
+        AgentStatus.Degraded => "Printing — reconnecting",
+        AgentStatus.RealtimeUnavailable => "Printing — checked every 15 seconds",
+        AgentStatus.CredentialRejected => "Access removed — set this computer up again",
         AgentStatus.UpdateRequired => "Update needed — this computer has stopped printing",
         _ => "Not running",
     };

@@ -27,7 +27,7 @@ internal sealed class TrayApplication : ApplicationContext
     private readonly RecordingAgentLogger _recent = new(200);
     private CancellationTokenSource? _running;
     private AgentHost? _host;
-    private AgentStatus _status = AgentStatus.Idle;
+    private AgentStatus _status = AgentStatus.Stopped;
     private ConfigurationWindow? _configuration;
     private bool _updating;
 
@@ -39,7 +39,7 @@ internal sealed class TrayApplication : ApplicationContext
 
         _icon = new NotifyIcon
         {
-            Icon = StatusIcon.For(AgentStatus.Idle),
+            Icon = StatusIcon.For(AgentStatus.Stopped),
             Visible = true,
             Text = "Dravodex",
         };
@@ -79,7 +79,7 @@ internal sealed class TrayApplication : ApplicationContext
         // offers setup. Nothing to run until then.
         if (!host.TryPrepare())
         {
-            SetStatus(AgentStatus.Idle);
+            SetStatus(AgentStatus.Stopped);
             return;
         }
 
