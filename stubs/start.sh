@@ -30,7 +30,7 @@ if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:42
     Xvfb "$DISPLAY" -screen 0 1280x800x24 > "$DRAVODEX_STUB_HOME/xvfb.log" 2>&1 &
     sleep 1
-    trayer --edge top --align right --width 10 --height 32 --transparent false > /dev/null 2>&1 &
+    trayer --edge top --align left --width 10 --height 32 --transparent false > /dev/null 2>&1 &
     sleep 1
 fi
 

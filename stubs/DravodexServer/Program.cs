@@ -389,6 +389,7 @@ app.MapGet("/stub/state", () =>
     lock (state)
     {
         var view = JsonSerializer.SerializeToNode(state.Data, Store.Json)!.AsObject();
+        view.Remove("secret");
         foreach (var device in view["devices"]!.AsArray())
             device!.AsObject().Remove("token");
         view["live_down"] = liveDown;
@@ -513,7 +514,8 @@ sealed class LiveSocket(WebSocket socket, string id)
         return Encoding.UTF8.GetString(text.ToArray());
     }
 
-    public Task CloseAsync() => socket.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "Live connections are down", CancellationToken.None);
+    // Sends the close frame without waiting for the answer, which the receive loop reads.
+    public Task CloseAsync() => socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "Live connections are down", CancellationToken.None);
 }
 
 sealed class Store
