@@ -9,6 +9,9 @@ export WINSPOOL_PRINTERS="${WINSPOOL_PRINTERS:-$root/stubs/winspool/printers.txt
 export WINSPOOL_SPOOL="${WINSPOOL_SPOOL:-$DRAVODEX_STUB_HOME/spool}"
 mkdir -p "$DRAVODEX_STUB_HOME" "$WINSPOOL_SPOOL" "$root/stubs/winspool/build"
 
+command -v mono gcc curl Xvfb trayer > /dev/null \
+    || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel gcc curl xvfb trayer; }
+
 dotnet build "$root/Dravodex.sln" -v quiet -nologo
 gcc -shared -fPIC -O2 -o "$root/stubs/winspool/build/libwinspool.drv.so" "$root/stubs/winspool/winspool.c"
 

@@ -1,42 +1,66 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
 using Dravodex.Core.Agent;
 using Dravodex.Core.Protocol;
 using Dravodex.Windows.Platform;
 
 namespace Dravodex.Tests;
 
+/// <summary>The tray's Windows layer, with the print spooler's and Windows Installer's stand-ins.</summary>
 public class PlatformTests
 {
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "dravodex-tests-" + Guid.NewGuid().ToString("N"));
+    private string Spool => Path.Combine(_home, "spool");
+
     public PlatformTests()
     {
         // The store keeps its files under the user's local application data; here, a fresh folder.
-        var home = Path.Combine(Path.GetTempPath(), "dravodex-tests-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", home);
+        Directory.CreateDirectory(Spool);
+        File.WriteAllText(Path.Combine(_home, "printers.txt"),
+            "Zebra GK420d|ZDesigner GK420d|ready\nTSC TE200|TSC TE200|paper_out\nOffice|HP LaserJet PCL 6|offline\nDYMO LabelWriter 450|DYMO LabelWriter 450|ready\nKitchen|Generic / Text Only|paused\n");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _home);
+        Environment.SetEnvironmentVariable("WINSPOOL_PRINTERS", Path.Combine(_home, "printers.txt"));
+        Environment.SetEnvironmentVariable("WINSPOOL_SPOOL", Spool);
     }
 
-    private static AgentSettings Settings(string server) => new()
+    private static (HttpListener Server, string Url) Listen()
     {
-        DeviceId = 4,
-        DeviceName = "Back office",
-        ServerUrl = server,
-        Reverb = new ReverbSettings { Key = "k", Host = "127.0.0.1", Port = 1, Scheme = "http" },
-    };
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        var server = new HttpListener();
+        server.Prefixes.Add(url);
+        server.Start();
+        return (server, url);
+    }
+
+    private static void Answer(HttpListenerContext context, int status, string body)
+    {
+        context.Response.StatusCode = status;
+        context.Response.Close(Encoding.UTF8.GetBytes(body), false);
+    }
 
     [Fact]
     public void The_credential_and_settings_are_stored_read_back_and_deleted()
     {
         var store = new DpapiCredentialStore();
+        var settings = new AgentSettings
+        {
+            DeviceId = 4, DeviceName = "Back office", ServerUrl = "https://dravodex.test/",
+            Reverb = new ReverbSettings { Key = "k", Host = "127.0.0.1", Port = 1, Scheme = "http" },
+        };
         Assert.Null(store.ReadToken());
         Assert.Null(store.ReadSettings());
 
         store.SaveToken("secret-token");
-        store.SaveSettings(Settings("https://dravodex.test/"));
+        store.SaveSettings(settings);
 
         Assert.DoesNotContain("secret-token", File.ReadAllText(Path.Combine(DpapiCredentialStore.Folder, "token.bin")));
         Assert.Equal("secret-token", new DpapiCredentialStore().ReadToken());
-        Assert.Equal(Settings("https://dravodex.test/"), new DpapiCredentialStore().ReadSettings());
+        Assert.Equal(settings, new DpapiCredentialStore().ReadSettings());
 
         store.DeleteToken();
         store.DeleteSettings();
@@ -45,41 +69,100 @@ public class PlatformTests
     }
 
     [Fact]
-    public async Task The_host_prepares_nothing_until_set_up_then_runs_the_agent_against_the_server()
+    public async Task The_host_prepares_nothing_until_set_up_then_reports_printers_and_prints_through_the_spooler()
     {
         using (var bare = new AgentHost(new ListLogger(), AgentVersion.Current))
-        {
             Assert.False(bare.TryPrepare());
-            Assert.Null(bare.Settings);
-        }
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        var store = new DpapiCredentialStore();
-        store.SaveToken("host-token");
-        store.SaveSettings(Settings($"http://127.0.0.1:{port}/"));
-
+        var (server, url) = Listen();
+        using var _ = server;
+        new DpapiCredentialStore().SaveToken("host-token");
+        new DpapiCredentialStore().SaveSettings(new AgentSettings
+        {
+            DeviceId = 4, DeviceName = "Back office", ServerUrl = url,
+            Reverb = new ReverbSettings { Key = "k", Host = "127.0.0.1", Port = 1, Scheme = "http" },
+        });
         using var host = new AgentHost(new ListLogger(), AgentVersion.Current);
         Assert.True(host.TryPrepare());
         using var stop = new CancellationTokenSource();
         var run = host.RunAsync(stop.Token);
 
-        var heard = new List<string>();
-        while (!heard.Contains("POST /api/v1/devices/4/heartbeat"))
+        string printers = "", result = "";
+        while (result.Length == 0)
         {
             var context = await server.GetContextAsync();
             Assert.Equal("Bearer host-token", context.Request.Headers["Authorization"]);
-            heard.Add($"{context.Request.HttpMethod} {context.Request.Url!.AbsolutePath}");
-            context.Response.StatusCode = 200;
-            context.Response.Close(System.Text.Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath.EndsWith("pending") ? """{"jobs":[]}""" : "{}"), false);
+            var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            switch (context.Request.Url!.AbsolutePath)
+            {
+                case "/api/v1/devices/4/printers": printers = body; Answer(context, 204, ""); break;
+                case "/api/v1/devices/4/jobs/pending": Answer(context, 200, """{"jobs":[{"job_id":7,"printer_id":1,"language":"zpl"}]}"""); break;
+                case "/api/v1/jobs/7": Answer(context, 200, """{"job_id":7,"printer_id":1,"printer_key":"Zebra GK420d","language":"zpl","copies":2,"payload":"^XA^FDhi^FS^XZ"}"""); break;
+                case "/api/v1/jobs/7/result": result = body; Answer(context, 204, ""); break;
+                default: Answer(context, 200, "{}"); break;
+            }
         }
         stop.Cancel();
         await run;
-        Assert.Equal(AgentStatus.Stopped, host.Agent.Status);
+
+        Assert.Contains("\"key\":\"Zebra GK420d\"", printers);
+        Assert.Equal("^XA^FDhi^FS^XZ\n^XA^FDhi^FS^XZ\n", File.ReadAllText(Path.Combine(Spool, "Zebra GK420d.prn")));
+        Assert.Equal("Zebra GK420d\tDravodex job 7\tRAW\t30 bytes\n", File.ReadAllText(Path.Combine(Spool, "spool.log")));
+        Assert.Contains("\"bytes_written\":30", result);
+    }
+
+    [Fact]
+    public void The_spooler_printers_are_reported_with_their_language_and_readiness()
+    {
+        var printers = new WindowsPrinterSource().Enumerate();
+
+        Assert.Equal(
+            [
+                ("Zebra GK420d", PrinterLanguage.Zpl, "online", null),
+                ("TSC TE200", PrinterLanguage.Tspl2, "offline", "Out of paper"),
+                ("Office", PrinterLanguage.Pdf, "offline", "Offline"),
+                ("DYMO LabelWriter 450", PrinterLanguage.DymoRaster, "online", null),
+                ("Kitchen", PrinterLanguage.Unknown, "offline", "Paused"),
+            ],
+            printers.Select(p => (p.Key, p.Language, p.Status, p.StatusMessage)));
+    }
+
+    [Fact]
+    public async Task The_transport_resolves_only_spooler_printers_and_reports_a_failed_write()
+    {
+        var resolver = new SpoolerTransportResolver(new WindowsPrinterSource());
+        Assert.Null(resolver.Resolve("Nowhere"));
+        var transport = resolver.Resolve("Zebra GK420d");
+        Assert.True(await transport.ProbeAsync());
+
+        Environment.SetEnvironmentVariable("WINSPOOL_SPOOL", Path.Combine(_home, "missing"));
+        var error = await Assert.ThrowsAsync<JobFailedException>(() => transport.WriteAsync([1, 2, 3], "Dravodex job 1"));
+        Assert.Equal(JobErrorCode.PrinterError, error.Error.Code);
+    }
+
+    [Fact]
+    public async Task An_update_is_downloaded_and_handed_to_windows_installer_and_a_missing_one_fails()
+    {
+        var stubs = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(stubs, "stubs", "bin"))) stubs = Path.GetDirectoryName(stubs)!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("MSIEXEC_LOG", Path.Combine(_home, "msiexec.log"));
+        var (server, url) = Listen();
+        using var _ = server;
+        var serving = Task.Run(async () =>
+        {
+            for (var i = 0; i < 2; i++)
+            {
+                var context = await server.GetContextAsync();
+                Answer(context, context.Request.Url!.AbsolutePath == "/agent-1.1.0.msi" ? 200 : 404, "installer bytes");
+            }
+        });
+        var updater = new AgentUpdater(new ListLogger());
+
+        Assert.Equal(AgentUpdater.Outcome.Completed, await updater.InstallAsync(new AgentUpdate { Version = "1.1.0", DownloadUrl = url + "agent-1.1.0.msi" }));
+        Assert.Equal(AgentUpdater.Outcome.Failed, await updater.InstallAsync(new AgentUpdate { Version = "1.2.0", DownloadUrl = url + "gone.msi" }));
+        await serving;
+
+        Assert.Contains("Dravodex-1.1.0.msi (15 bytes", Assert.Single(File.ReadAllLines(Path.Combine(_home, "msiexec.log"))));
     }
 }
