@@ -71,7 +71,6 @@ app.MapPost("/api/v1/devices/enroll", async context =>
     {
         if (code is null || !state.Data.Codes.Remove(code))
         {
-            Save();
             device = null!;
         }
         else
