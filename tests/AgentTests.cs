@@ -70,4 +70,42 @@ public class AgentTests
         Assert.Single(server.Bodies("POST", "/api/v1/devices/3/heartbeat"));
         Assert.Empty(printer.Written);
     }
+
+    [Fact]
+    public async Task The_live_channel_subscribes_then_prints_created_jobs_rescans_printers_and_logs_cancellations()
+    {
+        var endpoint = new PusherEndpoint();
+        var server = new FakeServer((method, path, _) => path switch
+        {
+            "/api/broadcasting/auth" => (HttpStatusCode.OK, """{"auth":"k:signature"}"""),
+            "/api/v1/devices/3/jobs/pending" => (HttpStatusCode.OK, """{"jobs":[]}"""),
+            "/api/v1/jobs/6" => (HttpStatusCode.OK, """{"job_id":6,"printer_id":1,"printer_key":"zebra","language":"zpl","payload":"^XA^FDx^FS^XZ"}"""),
+            _ => (HttpStatusCode.OK, "{}"),
+        });
+        var printer = new FakePrinter();
+        var log = new ListLogger();
+        var api = server.Client();
+        var live = Settings with { Reverb = Settings.Reverb with { Port = endpoint.Port } };
+        var agent = new DravodexAgent(live, api, new JobRunner(api, printer, log), new OnePrinter(), log);
+        using var stop = new CancellationTokenSource();
+        var run = agent.RunAsync(stop.Token);
+
+        await endpoint.AcceptAsync();
+        await endpoint.SendAsync("""{"event":"pusher:connection_established","data":"{\"socket_id\":\"12.34\",\"activity_timeout\":30}"}""");
+        Assert.Equal("""{"event":"pusher:subscribe","data":{"auth":"k:signature","channel":"private-device.3"}}""", await endpoint.ReceiveAsync());
+        Assert.Contains("\"socket_id\":\"12.34\"", Assert.Single(server.Bodies("POST", "/api/broadcasting/auth")));
+
+        await endpoint.SendAsync("""{"event":"pusher_internal:subscription_succeeded","channel":"private-device.3","data":"{}"}""");
+        await Wait.Until(() => agent.Status == AgentStatus.Connected && server.Bodies("PUT", "/api/v1/devices/3/printers").Count == 1);
+        await endpoint.SendAsync("""{"event":"job.created","channel":"private-device.3","data":"{\"job_id\":6}"}""");
+        await endpoint.SendAsync("""{"event":"printers.rescan","channel":"private-device.3","data":"{}"}""");
+        await endpoint.SendAsync("""{"event":"job.cancelled","channel":"private-device.3","data":"{\"job_id\":7}"}""");
+        await Wait.Until(() => { lock (log.Lines) return log.Lines.Contains("Job 7 was cancelled"); });
+        stop.Cancel();
+        await run;
+
+        Assert.Single(printer.Written);
+        Assert.Single(server.Bodies("POST", "/api/v1/jobs/6/result"));
+        Assert.Equal(2, server.Bodies("PUT", "/api/v1/devices/3/printers").Count);
+    }
 }

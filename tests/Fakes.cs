@@ -1,5 +1,8 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Dravodex.Core.Agent;
 using Dravodex.Core.Support;
 using Dravodex.Core.Transport;
@@ -51,6 +54,55 @@ internal sealed class FakePrinter : IPrinterTransport, ITransportResolver
     {
         Written.Add(data);
         return Task.FromResult(data.Length);
+    }
+}
+
+/// <summary>The realtime service's end of one live connection: a WebSocket written out over a TcpListener, as Mono's
+/// HttpListener accepts no WebSockets. Frames shorter than 126 bytes only.</summary>
+internal sealed class PusherEndpoint
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private NetworkStream _stream = null!;
+
+    public PusherEndpoint() => _listener.Start();
+
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public async Task AcceptAsync()
+    {
+        _stream = (await _listener.AcceptTcpClientAsync()).GetStream();
+        var request = "";
+        while (!request.EndsWith("\r\n\r\n")) request += (char)_stream.ReadByte();
+        var key = Regex.Match(request, @"Sec-WebSocket-Key:\s*(\S+)", RegexOptions.IgnoreCase).Groups[1].Value;
+        using var sha1 = SHA1.Create();
+        var accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+        var answer = Encoding.ASCII.GetBytes($"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n");
+        await _stream.WriteAsync(answer, 0, answer.Length);
+    }
+
+    /// <summary>One unmasked text frame, as a server sends them.</summary>
+    public Task SendAsync(string json)
+    {
+        var payload = Encoding.UTF8.GetBytes(json);
+        byte[] frame = [0x81, (byte)payload.Length, .. payload];
+        return _stream.WriteAsync(frame, 0, frame.Length);
+    }
+
+    /// <summary>One masked frame from the client, unmasked.</summary>
+    public async Task<string> ReceiveAsync()
+    {
+        var length = (await ReadAsync(2))[1] & 0x7F;
+        var mask = await ReadAsync(4);
+        var payload = await ReadAsync(length);
+        for (var i = 0; i < length; i++) payload[i] ^= mask[i % 4];
+        return Encoding.UTF8.GetString(payload);
+    }
+
+    private async Task<byte[]> ReadAsync(int count)
+    {
+        var buffer = new byte[count];
+        for (var read = 0; read < count;) read += await _stream.ReadAsync(buffer, read, count - read);
+        return buffer;
     }
 }
 
