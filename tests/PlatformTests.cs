@@ -3,12 +3,14 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Dravodex.Core.Agent;
+using System.Windows.Forms;
 using Dravodex.Core.Protocol;
+using Dravodex.Tray;
 using Dravodex.Windows.Platform;
 
 namespace Dravodex.Tests;
 
-/// <summary>The tray's Windows layer, with the print spooler's and Windows Installer's stand-ins.</summary>
+/// <summary>The tray's Windows layer and its configuration window, with the print spooler's and Windows Installer's stand-ins.</summary>
 public class PlatformTests
 {
     private readonly string _home = Path.Combine(Path.GetTempPath(), "dravodex-tests-" + Guid.NewGuid().ToString("N"));
@@ -24,6 +26,12 @@ public class PlatformTests
         Environment.SetEnvironmentVariable("WINSPOOL_PRINTERS", Path.Combine(_home, "printers.txt"));
         Environment.SetEnvironmentVariable("WINSPOOL_SPOOL", Spool);
     }
+
+    private static AgentSettings Enrolled(string serverUrl) => new()
+    {
+        DeviceId = 4, DeviceName = "Back office", ServerUrl = serverUrl,
+        Reverb = new ReverbSettings { Key = "k", Host = "127.0.0.1", Port = 1, Scheme = "http" },
+    };
 
     private static (HttpListener Server, string Url) Listen()
     {
@@ -47,11 +55,7 @@ public class PlatformTests
     public void The_credential_and_settings_are_stored_read_back_and_deleted()
     {
         var store = new DpapiCredentialStore();
-        var settings = new AgentSettings
-        {
-            DeviceId = 4, DeviceName = "Back office", ServerUrl = "https://dravodex.test/",
-            Reverb = new ReverbSettings { Key = "k", Host = "127.0.0.1", Port = 1, Scheme = "http" },
-        };
+        var settings = Enrolled("https://dravodex.test/");
         Assert.Null(store.ReadToken());
         Assert.Null(store.ReadSettings());
 
@@ -77,11 +81,7 @@ public class PlatformTests
         var (server, url) = Listen();
         using var _ = server;
         new DpapiCredentialStore().SaveToken("host-token");
-        new DpapiCredentialStore().SaveSettings(new AgentSettings
-        {
-            DeviceId = 4, DeviceName = "Back office", ServerUrl = url,
-            Reverb = new ReverbSettings { Key = "k", Host = "127.0.0.1", Port = 1, Scheme = "http" },
-        });
+        new DpapiCredentialStore().SaveSettings(Enrolled(url));
         using var host = new AgentHost(new ListLogger(), AgentVersion.Current);
         Assert.True(host.TryPrepare());
         using var stop = new CancellationTokenSource();
@@ -125,6 +125,29 @@ public class PlatformTests
                 ("Kitchen", PrinterLanguage.Unknown, "offline", "Paused"),
             ],
             printers.Select(p => (p.Key, p.Language, p.Status, p.StatusMessage)));
+    }
+
+    [Fact]
+    public void The_configuration_window_lists_the_spooler_printers_with_their_type_and_readiness()
+    {
+        new DpapiCredentialStore().SaveToken("window-token");
+        new DpapiCredentialStore().SaveSettings(Enrolled("https://dravodex.test/"));
+        using var host = new AgentHost(new ListLogger(), AgentVersion.Current);
+        Assert.True(host.TryPrepare());
+
+        using var window = new ConfigurationWindow(host, new RecordingAgentLogger(200), () => AgentStatus.Connected, () => { });
+        static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+        var list = All(window).OfType<ListView>().Single();
+
+        Assert.Equal(
+            [
+                "Zebra GK420d|Zebra (ZPL)|Ready|",
+                "TSC TE200|TSC / Xprinter|Not ready|Out of paper",
+                "Office|Document|Not ready|Offline",
+                "DYMO LabelWriter 450|Dymo|Ready|",
+                "Kitchen|Not identified|Not ready|Paused",
+            ],
+            list.Items.Cast<ListViewItem>().Select(item => string.Join("|", item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));
     }
 
     [Fact]
