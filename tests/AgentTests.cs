@@ -74,7 +74,7 @@ public class AgentTests
     [Fact]
     public async Task The_live_channel_subscribes_then_prints_created_jobs_rescans_printers_and_logs_cancellations()
     {
-        var endpoint = new PusherEndpoint();
+        using var endpoint = new PusherEndpoint();
         var server = new FakeServer((method, path, _) => path switch
         {
             "/api/broadcasting/auth" => (HttpStatusCode.OK, """{"auth":"k:signature"}"""),

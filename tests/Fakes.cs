@@ -59,7 +59,7 @@ internal sealed class FakePrinter : IPrinterTransport, ITransportResolver
 
 /// <summary>The realtime service's end of one live connection: a WebSocket written out over a TcpListener, as Mono's
 /// HttpListener accepts no WebSockets. Frames shorter than 126 bytes only.</summary>
-internal sealed class PusherEndpoint
+internal sealed class PusherEndpoint : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private NetworkStream _stream = null!;
@@ -67,6 +67,12 @@ internal sealed class PusherEndpoint
     public PusherEndpoint() => _listener.Start();
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public void Dispose()
+    {
+        _stream?.Dispose();
+        _listener.Stop();
+    }
 
     public async Task AcceptAsync()
     {
