@@ -98,10 +98,8 @@ internal sealed class PusherEndpoint : IDisposable
     public async Task<string> ReceiveAsync()
     {
         var length = (await ReadAsync(2))[1] & 0x7F;
-        var mask = await ReadAsync(4);
-        var payload = await ReadAsync(length);
-        for (var i = 0; i < length; i++) payload[i] ^= mask[i % 4];
-        return Encoding.UTF8.GetString(payload);
+        var frame = await ReadAsync(4 + length);
+        return Encoding.UTF8.GetString(frame.Skip(4).Select((b, i) => (byte)(b ^ frame[i % 4])).ToArray());
     }
 
     private async Task<byte[]> ReadAsync(int count)
