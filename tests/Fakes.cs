@@ -97,16 +97,10 @@ internal sealed class PusherEndpoint : IDisposable
     /// <summary>One masked frame from the client, unmasked.</summary>
     public async Task<string> ReceiveAsync()
     {
-        var length = (await ReadAsync(2))[1] & 0x7F;
-        var frame = await ReadAsync(4 + length);
+        _stream.ReadByte();
+        var frame = new byte[4 + (_stream.ReadByte() & 0x7F)];
+        for (var read = 0; read < frame.Length;) read += await _stream.ReadAsync(frame, read, frame.Length - read);
         return Encoding.UTF8.GetString(frame.Skip(4).Select((b, i) => (byte)(b ^ frame[i % 4])).ToArray());
-    }
-
-    private async Task<byte[]> ReadAsync(int count)
-    {
-        var buffer = new byte[count];
-        for (var read = 0; read < count;) read += await _stream.ReadAsync(buffer, read, count - read);
-        return buffer;
     }
 }
 
