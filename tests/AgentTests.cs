@@ -89,23 +89,37 @@ public class AgentTests
         var agent = new DravodexAgent(live, api, new JobRunner(api, printer, log), new OnePrinter(), log);
         using var stop = new CancellationTokenSource();
         var run = agent.RunAsync(stop.Token);
+        const string established = """{"event":"pusher:connection_established","data":"{\"socket_id\":\"12.34\",\"activity_timeout\":30}"}""";
+        const string subscribed = """{"event":"pusher_internal:subscription_succeeded","channel":"private-device.3","data":"{}"}""";
 
         await endpoint.AcceptAsync();
-        await endpoint.SendAsync("""{"event":"pusher:connection_established","data":"{\"socket_id\":\"12.34\",\"activity_timeout\":30}"}""");
+        await endpoint.SendAsync(established);
         Assert.Equal("""{"event":"pusher:subscribe","data":{"auth":"k:signature","channel":"private-device.3"}}""", await endpoint.ReceiveAsync());
         Assert.Contains("\"socket_id\":\"12.34\"", Assert.Single(server.Bodies("POST", "/api/broadcasting/auth")));
 
-        await endpoint.SendAsync("""{"event":"pusher_internal:subscription_succeeded","channel":"private-device.3","data":"{}"}""");
+        await endpoint.SendAsync(subscribed);
         await Wait.Until(() => agent.Status == AgentStatus.Connected && server.Bodies("PUT", "/api/v1/devices/3/printers").Count == 1);
         await endpoint.SendAsync("""{"event":"job.created","channel":"private-device.3","data":"{\"job_id\":6}"}""");
         await endpoint.SendAsync("""{"event":"printers.rescan","channel":"private-device.3","data":"{}"}""");
         await endpoint.SendAsync("""{"event":"job.cancelled","channel":"private-device.3","data":"{\"job_id\":7}"}""");
         await Wait.Until(() => { lock (log.Lines) return log.Lines.Contains("Job 7 was cancelled"); });
+
+        // Two drops, each after the channel was up again: each is a new outage, reported as one.
+        for (var outage = 0; outage < 2; outage++)
+        {
+            endpoint.Drop();
+            await endpoint.AcceptAsync();
+            await endpoint.SendAsync(established);
+            await endpoint.ReceiveAsync();
+            await endpoint.SendAsync(subscribed);
+            await Wait.Until(() => agent.Status == AgentStatus.Connected);
+        }
         stop.Cancel();
         await run;
 
         Assert.Single(printer.Written);
         Assert.Single(server.Bodies("POST", "/api/v1/jobs/6/result"));
         Assert.Equal(2, server.Bodies("PUT", "/api/v1/devices/3/printers").Count);
+        lock (log.Lines) Assert.Equal(2, log.Lines.Count(l => l.StartsWith("Can't open a live connection")));
     }
 }

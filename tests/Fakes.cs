@@ -86,6 +86,9 @@ internal sealed class PusherEndpoint : IDisposable
         await _stream.WriteAsync(answer, 0, answer.Length);
     }
 
+    /// <summary>Drops the connection without a close frame, as a network outage does.</summary>
+    public void Drop() => _stream.Dispose();
+
     /// <summary>One unmasked text frame, as a server sends them.</summary>
     public Task SendAsync(string json)
     {

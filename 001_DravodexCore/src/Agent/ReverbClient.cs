@@ -71,6 +71,8 @@ public sealed class ReverbClient : IAsyncDisposable
     /// </summary>
     private DateTimeOffset _lastFrameAt;
     private string? _socketId;
+    /// <summary>Set once the channel subscription is confirmed, so a drop after it starts a new outage.</summary>
+    private bool _subscribed;
 
     /// <summary>Fires on the connection's own thread for every receipt. The coordinator marshals.</summary>
     public event Func<ReverbEvent, Task>? OnEvent;
@@ -150,8 +152,8 @@ public sealed class ReverbClient : IAsyncDisposable
             try
             {
                 await ConnectOnceAsync(ct).ConfigureAwait(false);
-                // Only a normal return resets the count. A server close or a dropped connection
-                // throws, so it counts as a failure.
+                // A normal return resets the count. A server close or a dropped connection throws,
+                // so it counts as a failure: the first of a new outage when the channel was up.
                 attempt = 0;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -160,6 +162,7 @@ public sealed class ReverbClient : IAsyncDisposable
             }
             catch (Exception e)
             {
+                if (_subscribed) { _subscribed = false; attempt = 0; }
                 attempt++;
                 var delay = Backoff(attempt);
                 // Logging by attempt: 1 at Error, 2 to 5 at Debug, 6 a single quiet-from-here
@@ -312,6 +315,7 @@ public sealed class ReverbClient : IAsyncDisposable
 
             case "pusher_internal:subscription_succeeded":
                 _logger.Info("Subscribed to " + ChannelName);
+                _subscribed = true;
                 // Connected is emitted only once the channel subscription is confirmed, not when
                 // the socket opens.
                 await Emit(new ReverbEvent.Connected()).ConfigureAwait(false);
