@@ -73,6 +73,8 @@ public sealed class ReverbClient : IAsyncDisposable
     private string? _socketId;
     /// <summary>Set once the channel subscription is confirmed, so a drop after it starts a new outage.</summary>
     private bool _subscribed;
+    /// <summary>One send at a time: the watchdog's pings and the receive loop's replies share the socket.</summary>
+    private readonly SemaphoreSlim _sending = new(1, 1);
 
     /// <summary>Fires on the connection's own thread for every receipt. The coordinator marshals.</summary>
     public event Func<ReverbEvent, Task>? OnEvent;
@@ -241,7 +243,9 @@ public sealed class ReverbClient : IAsyncDisposable
                 // The close is sent with CancellationToken.None rather than ct, so cancelling the
                 // watchdog doesn't abandon it.
                 await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
-                return; // the receive loop's pending ReceiveAsync ends on the resulting close frame
+                // A dead network never answers the close, so the socket is aborted as well.
+                socket.Abort();
+                return; // the receive loop's pending ReceiveAsync ends on the abort
             }
             if (idle > KeepaliveInterval)
             {
@@ -258,7 +262,9 @@ public sealed class ReverbClient : IAsyncDisposable
         var buffer = new byte[16384];
         while (socket.State == WebSocketState.Open && !ct.IsCancellationRequested)
         {
-            var message = new StringBuilder();
+            // Bytes are decoded once the message is whole, so a character split between two
+            // receives stays whole.
+            using var message = new MemoryStream();
             WebSocketReceiveResult result;
             do
             {
@@ -269,13 +275,13 @@ public sealed class ReverbClient : IAsyncDisposable
                     // Disconnected and reconnects.
                     throw new IOException("The server closed the live connection");
                 }
-                message.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                message.Write(buffer, 0, result.Count);
             } while (!result.EndOfMessage);
 
             // Any complete message counts as activity, including pongs, which is what the
             // keepalive pings rely on.
             _lastFrameAt = DateTimeOffset.UtcNow;
-            await HandleAsync(socket, message.ToString(), ct).ConfigureAwait(false);
+            await HandleAsync(socket, Encoding.UTF8.GetString(message.ToArray()), ct).ConfigureAwait(false);
         }
     }
 
@@ -366,9 +372,16 @@ public sealed class ReverbClient : IAsyncDisposable
         await SendAsync(socket, "{\"event\":\"pusher:subscribe\",\"data\":" + payload + "}", ct).ConfigureAwait(false);
     }
 
-    private static Task SendAsync(ClientWebSocket socket, string json, CancellationToken ct)
-        => socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)),
-                            WebSocketMessageType.Text, endOfMessage: true, ct);
+    private async Task SendAsync(ClientWebSocket socket, string json, CancellationToken ct)
+    {
+        await _sending.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)),
+                                   WebSocketMessageType.Text, endOfMessage: true, ct).ConfigureAwait(false);
+        }
+        finally { _sending.Release(); }
+    }
 
     private Uri SocketUri()
     {
