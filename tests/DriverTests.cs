@@ -65,9 +65,9 @@ public class DriverTests
     }
 
     [Fact]
-    public void Pdf_passes_through_once_and_refuses_what_is_not_pdf()
+    public void Pdf_passes_through_once_per_copy_and_refuses_what_is_not_pdf()
     {
-        Assert.Equal("%PDF-1.7 x", Prepare(PrinterLanguage.Pdf, "%PDF-1.7 x", 2));
+        Assert.Equal("%PDF-1.7 x%PDF-1.7 x", Prepare(PrinterLanguage.Pdf, "%PDF-1.7 x", 2));
         Assert.Equal(JobErrorCode.PayloadInvalid, Refusal(PrinterLanguage.Pdf, Encoding.UTF8.GetBytes("PDF-1.7")));
         Assert.Equal(JobErrorCode.PayloadInvalid, Refusal(PrinterLanguage.Pdf, []));
     }

@@ -5,7 +5,7 @@ namespace Dravodex.Core.Language;
 
 /// <summary>
 /// Accepts PDF as-is: the payload is checked for the PDF header and passed through
-/// unchanged.
+/// unchanged, once per copy.
 /// </summary>
 public sealed class PdfDriver : ILabelLanguageDriver
 {
@@ -31,7 +31,8 @@ public sealed class PdfDriver : ILabelLanguageDriver
             throw new JobFailedException(JobErrorCode.PayloadInvalid, "Payload is not a PDF (expected it to start with %PDF-)");
         }
 
-        return data;
+        // Copies are sent as the whole document repeated once per copy.
+        return Enumerable.Repeat(data, copies).SelectMany(b => b).ToArray();
     }
 
     /// <summary>
@@ -45,7 +46,7 @@ public sealed class PdfDriver : ILabelLanguageDriver
             "2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\r\n" +
             "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 226 226]/Resources<</Font<</F1 4 0 R>>>>/Contents 5 0 R>>endobj\r\n" +
             "4 0 obj<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>endobj\r\n" +
-            "5 0 obj<</Length 74>>stream\r\n" +
+            "5 0 obj<</Length 82>>stream\r\n" +
             "BT /F1 18 Tf 24 130 Td (Dravodex) Tj ET\r\n" +
             "BT /F1 10 Tf 24 108 Td (Test label) Tj ET\r\n" +
             "endstream\r\nendobj\r\n" +
