@@ -86,7 +86,7 @@ public static class ZplParser
         return letters[..found].ToString();
     }
 
-    /// <summary>The integer starting at the given position, if any.</summary>
+    /// <summary>The integer starting at the given position, if any and if it fits an int.</summary>
     internal static int? FirstNumber(string text, int index)
     {
         var start = index;
@@ -97,7 +97,7 @@ public static class ZplParser
             end++;
         }
 
-        return end == start ? null : int.Parse(text.Substring(start, end - start));
+        return int.TryParse(text.Substring(start, end - start), out var number) ? number : null;
     }
 
     /// <summary>
