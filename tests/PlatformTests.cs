@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
@@ -44,6 +45,8 @@ public class PlatformTests
         server.Start();
         return (server, url);
     }
+
+    private static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 
     private static void Answer(HttpListenerContext context, int status, string body)
     {
@@ -136,7 +139,6 @@ public class PlatformTests
         Assert.True(host.TryPrepare());
 
         using var window = new ConfigurationWindow(host, new RecordingAgentLogger(200), () => AgentStatus.Connected, () => { });
-        static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
         var list = All(window).OfType<ListView>().Single();
 
         Assert.Equal(
@@ -148,6 +150,33 @@ public class PlatformTests
                 "Kitchen|Not identified|Not ready|Paused",
             ],
             list.Items.Cast<ListViewItem>().Select(item => string.Join("|", item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));
+    }
+
+    [Fact]
+    public void Setting_up_from_the_tray_menu_with_the_configuration_window_open_shows_the_new_connection()
+    {
+        using var tray = new TrayApplication();
+        void Call(string name) => typeof(TrayApplication).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(tray, null);
+        Call("ShowConfiguration");
+        var unconfigured = Application.OpenForms.OfType<ConfigurationWindow>().Single();
+
+        // The setup dialog ends as an enrolment does: this computer's credential and settings saved, then OK.
+        using var enrol = new System.Windows.Forms.Timer { Interval = 100 };
+        enrol.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<SetupWindow>().SingleOrDefault() is not { } setup) return;
+            enrol.Stop();
+            new DpapiCredentialStore().SaveToken("tray-token");
+            new DpapiCredentialStore().SaveSettings(Enrolled("https://dravodex.test/"));
+            setup.DialogResult = DialogResult.OK;
+        };
+        enrol.Start();
+        Call("ShowSetup");
+
+        var shown = Application.OpenForms.OfType<ConfigurationWindow>().Single();
+        Assert.True(unconfigured.IsDisposed);
+        Assert.Contains(All(shown).OfType<TextBox>(), box => box.Text == "Back office");
+        shown.Close();
     }
 
     [Fact]

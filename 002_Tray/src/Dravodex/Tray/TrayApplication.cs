@@ -263,6 +263,9 @@ internal sealed class TrayApplication : ApplicationContext
         // Restart the agent on the new settings; StopAgent does nothing when none was running.
         StopAgent();
         Start();
+        // A configuration window built on the old host, or on none, is closed so that the one
+        // shown is built on the new host.
+        _configuration?.Close();
         ShowConfiguration();
 
         _icon.BalloonTipTitle = "Connected";
