@@ -79,6 +79,7 @@ internal sealed class TrayApplication : ApplicationContext
         // offers setup. Nothing to run until then.
         if (!host.TryPrepare())
         {
+            host.Dispose();
             SetStatus(AgentStatus.Stopped);
             return;
         }
