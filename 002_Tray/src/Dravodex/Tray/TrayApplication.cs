@@ -44,6 +44,9 @@ internal sealed class TrayApplication : ApplicationContext
             Text = "Dravodex",
         };
         _icon.ContextMenuStrip = new ContextMenuStrip();
+        // The menu's handle is made now, on the UI thread, so that SetStatus can tell a report
+        // from another thread by InvokeRequired before the menu has ever been opened.
+        _ = _icon.ContextMenuStrip.Handle;
         _icon.ContextMenuStrip.Opening += (_, _) => BuildMenu();
         _icon.DoubleClick += (_, _) => ShowConfiguration();
 
