@@ -339,9 +339,12 @@ internal sealed class ConfigurationWindow : Form
         _statusDot.Invalidate();
         _statusText.Text = StatusIcon.Describe(status);
 
+        if (full)
+            ReloadPrinters();
+
+        // printerCount is read from the list after any printer reload, so the header shows the
+        // count of this pass.
         var printerCount = _printers.Items.Count;
-        // printerCount is read from the list before any printer reload, so on a full reload the
-        // header shows the count from the previous pass until the next tick.
         _statusDetail.Text = status switch
         {
             AgentStatus.RealtimeUnavailable =>
@@ -362,9 +365,6 @@ internal sealed class ConfigurationWindow : Form
             _activity.SelectionStart = _activity.TextLength;
             _activity.ScrollToCaret();
         }
-
-        if (full)
-            ReloadPrinters();
     }
 
     private void ReloadPrinters()
