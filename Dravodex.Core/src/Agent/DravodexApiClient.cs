@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using Dravodex.Core.Protocol;
 
 namespace Dravodex.Core.Agent;
@@ -121,7 +122,7 @@ public sealed class DravodexApiClient : IDisposable
 
     // MARK: - Transport
 
-    private async Task<T> GetAsync<T>(string path, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> type, CancellationToken ct) {
+    private async Task<T> GetAsync<T>(string path, JsonTypeInfo<T> type, CancellationToken ct) {
         var body = await SendCoreAsync(HttpMethod.Get, path, content: null, authenticated: true, ct).ConfigureAwait(false);
         return Decode(body, type);
     }
@@ -130,8 +131,8 @@ public sealed class DravodexApiClient : IDisposable
         HttpMethod method,
         string path,
         TRequest body,
-        System.Text.Json.Serialization.Metadata.JsonTypeInfo<TRequest> requestType,
-        System.Text.Json.Serialization.Metadata.JsonTypeInfo<TResponse> responseType,
+        JsonTypeInfo<TRequest> requestType,
+        JsonTypeInfo<TResponse> responseType,
         bool authenticated,
         CancellationToken ct) {
         var json = await SendCoreAsync(method, path, JsonContent.Create(body, requestType), authenticated, ct).ConfigureAwait(false);
@@ -142,7 +143,7 @@ public sealed class DravodexApiClient : IDisposable
     /// Turns both a JSON `null` body and malformed JSON into `Decoding`, so callers never receive a
     /// null result.
     /// </summary>
-    private static T Decode<T>(string body, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> type) {
+    private static T Decode<T>(string body, JsonTypeInfo<T> type) {
         try {
             var result = JsonSerializer.Deserialize(body, type);
             if (result == null) {

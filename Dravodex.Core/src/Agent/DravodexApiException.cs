@@ -1,12 +1,12 @@
 namespace Dravodex.Core.Agent;
 
 /// <summary>A failure reported by, or met while talking to, Dravodex's HTTP surface.</summary>
-public abstract partial class DravodexApiException : Exception
+public abstract class DravodexApiException : Exception
 {
     protected DravodexApiException(string message) : base(message) { }
 
     /// <summary>A response Dravodex answered with a status the agent doesn't otherwise classify.</summary>
-    public sealed partial class Http : DravodexApiException
+    public sealed class Http : DravodexApiException
     {
         public int Status { get; }
         public string Body { get; }
@@ -26,7 +26,7 @@ public abstract partial class DravodexApiException : Exception
     }
 
     /// <summary>Dravodex requires a newer agent than this one.</summary>
-    public sealed partial class UpgradeRequired : DravodexApiException
+    public sealed class UpgradeRequired : DravodexApiException
     {
         public string MinimumVersion { get; }
 
@@ -37,7 +37,7 @@ public abstract partial class DravodexApiException : Exception
     }
 
     /// <summary>What was asked for is no longer available.</summary>
-    public sealed partial class Gone : DravodexApiException
+    public sealed class Gone : DravodexApiException
     {
         public string Code { get; }
 

@@ -16,7 +16,7 @@ namespace Dravodex.Core.Protocol;
 [JsonSerializable(typeof(EnrollmentRequest))]
 [JsonSerializable(typeof(EnrollmentResponse))]
 [JsonSerializable(typeof(ReverbSettings))]
-[JsonSerializable(typeof(Dravodex.Core.Agent.AgentSettings))]
+[JsonSerializable(typeof(AgentSettings))]
 [JsonSerializable(typeof(ReportedPrinter))]
 [JsonSerializable(typeof(PrinterSyncRequest))]
 [JsonSerializable(typeof(PendingJob))]
@@ -26,5 +26,5 @@ namespace Dravodex.Core.Protocol;
 [JsonSerializable(typeof(JobErrorBody))]
 // Framework primitives the host and agent serialize directly.
 [JsonSerializable(typeof(Dictionary<string, string>))]
-[JsonSerializable(typeof(System.Text.Json.JsonElement))]
+[JsonSerializable(typeof(JsonElement))]
 public sealed partial class DravodexJsonContext : JsonSerializerContext;
