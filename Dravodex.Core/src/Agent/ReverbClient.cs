@@ -387,7 +387,7 @@ public sealed class ReverbClient : IAsyncDisposable
     {
         var scheme = _settings.IsSecure ? "wss" : "ws";
         return new Uri($"{scheme}://{_settings.Host}:{_settings.Port}/app/{_settings.Key}" +
-                       "?protocol=7&client=dravodex-agent-windows&version=1.0.0");
+                       $"?protocol=7&client=dravodex-agent-windows&version={AgentVersion.Current}");
     }
 
     /// <summary>
