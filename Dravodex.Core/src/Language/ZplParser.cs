@@ -89,7 +89,6 @@ public static class ZplParser
     /// <summary>The integer starting at the given position, if any and if it fits an int.</summary>
     internal static int? FirstNumber(string text, int index)
     {
-        var start = index;
         var end = index;
 
         while (end < text.Length && char.IsDigit(text[end]))
@@ -97,7 +96,7 @@ public static class ZplParser
             end++;
         }
 
-        return int.TryParse(text.Substring(start, end - start), out var number) ? number : null;
+        return int.TryParse(text.Substring(index, end - index), out var number) ? number : null;
     }
 
     /// <summary>
