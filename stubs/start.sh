@@ -40,4 +40,4 @@ fi
 export LD_LIBRARY_PATH="$root/stubs/winspool/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$root/stubs/bin:$PATH"
 echo "Server stand-in: https://localhost:8443 (controls on http://127.0.0.1:8080/stub/); display $DISPLAY"
-exec mono "$root/002_Tray/bin/Debug/net48/Dravodex.Tray.exe"
+exec mono "$root/Dravodex.Tray/bin/Debug/net48/Dravodex.Tray.exe"
