@@ -285,7 +285,7 @@ internal sealed class ConfigurationWindow : Form
         {
             Row("Name", settings.DeviceName);
             Row("Server", settings.ServerUrl);
-            Row("Version", "1.0.0");
+            Row("Version", AgentVersion.Current);
 
             var disconnect = Theme.Secondary("Disconnect this computer…");
             disconnect.ForeColor = Theme.Alert;
