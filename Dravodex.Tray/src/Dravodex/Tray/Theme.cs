@@ -78,12 +78,12 @@ internal static class Theme
         // FlatStyle.Flat together with UseVisualStyleBackColor = false is what lets BackColor and
         // FlatAppearance show up instead of the system button look.
         button.FlatStyle = FlatStyle.Flat;
-        button.BackColor = Theme.Surface;
+        button.BackColor = Surface;
         button.ForeColor = Text;
 
         button.Padding = new Padding(12, 6, 12, 6);
         // Right margin only, so buttons placed side by side get an 8-pixel gap matching Space.
-        button.Margin = new Padding(0, 0, 8, 0);
+        button.Margin = new Padding(0, 0, Space, 0);
         button.Cursor = Cursors.Hand;
         button.UseVisualStyleBackColor = false;
         button.FlatAppearance.BorderColor = Line;
