@@ -60,7 +60,7 @@ internal static class StatusIcon
     }
 
     /// <summary>
-    /// Tooltip and menu text for each status. Any status not listed, Idle included, reads "Not
+    /// Tooltip and menu text for each status. Any status not listed, Stopped included, reads "Not
     /// running", while ColourFor shows such statuses in slate.
     /// </summary>
     public static string Describe(AgentStatus status) => status switch
