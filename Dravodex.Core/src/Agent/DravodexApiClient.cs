@@ -99,14 +99,14 @@ public sealed class DravodexApiClient : IDisposable
     /// the connection's `socket_id` and the `channel_name` to subscribe to.
     /// </summary>
     public async Task<string> AuthorizeChannelAsync(string socketId, string channel, CancellationToken ct = default) {
-        var form = new Dictionary<string, string> {
+        var fields = new Dictionary<string, string> {
             ["socket_id"] = socketId,
             ["channel_name"] = channel
         };
 
         // The socket id and channel name are sent as a JSON object, not a form post.
         var body = await SendCoreAsync(HttpMethod.Post, "api/broadcasting/auth",
-            JsonContent.Create(form, DravodexJsonContext.Default.DictionaryStringString),
+            JsonContent.Create(fields, DravodexJsonContext.Default.DictionaryStringString),
             authenticated: true,
             ct).ConfigureAwait(false);
 
