@@ -126,11 +126,11 @@ internal sealed class TrayApplication : ApplicationContext
         _icon.Icon = StatusIcon.For(status);
 
         // NotifyIcon.Text takes at most 63 characters; drop the device name when it does not fit.
-        var configured = _host?.Settings?.DeviceName;
+        var deviceName = _host?.Settings?.DeviceName;
         var detail = StatusIcon.Describe(status);
         // For example, a 30-character device name with "Ready to print" gives 11 + 30 + 3 + 14 =
         // 58 characters and fits, while a 40-character name gives 68, so the name is dropped.
-        var tooltip = configured is null ? null : $"Dravodex — {configured} — {detail}";
+        var tooltip = deviceName is null ? null : $"Dravodex — {deviceName} — {detail}";
         _icon.Text = tooltip is not null && tooltip.Length <= 63
             ? tooltip
             : $"Dravodex — {detail}";
@@ -288,7 +288,7 @@ internal sealed class TrayApplication : ApplicationContext
                 UseShellExecute = true,
             });
         }
-        catch (Exception e) when (e is System.ComponentModel.Win32Exception or System.IO.FileNotFoundException)
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or FileNotFoundException)
         {
             // No browser available — nothing sensible to do with a tray icon.
         }
