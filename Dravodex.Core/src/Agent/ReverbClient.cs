@@ -42,7 +42,7 @@ public abstract record ReverbEvent
 public sealed class ReverbClient : IAsyncDisposable
 {
     /// <summary>How often jobs are still checked while the live connection is down, as told to the user.</summary>
-    internal const double PollFallbackSeconds = 15d;
+    internal static readonly double PollFallbackSeconds = DravodexAgent.PollWhenDisconnected.TotalSeconds;
 
     /// <summary>The number of consecutive failures after which the connection loop stops reporting them.</summary>
     internal const int QuietAfterAttempt = 5;
