@@ -29,7 +29,7 @@ public sealed class DravodexAgent
     internal static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(60);
     internal static readonly TimeSpan StartupSyncRetryDelay = TimeSpan.FromSeconds(5);
 
-    /// How long to sit without the server answering before saying so.
+    /// How many failed connections in a row before saying the server isn't answering.
     internal const int RealtimeGiveUpAfter = 5;
 
     public DravodexAgent(AgentSettings settings, DravodexApiClient api, JobRunner jobs, IPrinterSource printers, IAgentLogger logger) {
